@@ -245,8 +245,6 @@ namespace NetServerLib
         protected internal uint m_nSessID;
         protected volatile bool m_bConnected = false;
         protected Socket m_Sock;
-        protected PROTOCOL_TYPE m_nPtclType;
-        protected EndPoint m_RemoteEP;
         internal NetServerMan m_Server;
         private readonly Queue<SendPacket> m_SendQueue = new Queue<SendPacket>();
 
@@ -255,8 +253,6 @@ namespace NetServerLib
         public BaseSession(Socket Sock, PROTOCOL_TYPE nPtclType, EndPoint RemoteEP)
         {
             m_Sock = Sock;
-            m_nPtclType = nPtclType;
-            m_RemoteEP = RemoteEP;
         }
 
         public uint nSessID { get { return m_nSessID; } }

@@ -28,7 +28,6 @@ namespace SystemHost
         public override int AcceptInput(IManInput Input)
         {//ISystemInputSink hands each request to the BaseMan it is made for, here SYSTEM.
             m_Sink = new ISystemInputSink(this);
-            m_lstInputSink.Add(m_Sink);
             return m_Sink.AcceptInput(Input);
         }
 
