@@ -66,6 +66,8 @@ namespace DllClientManager
 
             m_nStatus = SERVICE_STATUS.STOP;
 
+            m_SessCenter.StopService();
+
             NVRUtil.OutputDebugString(3, this, string.Format("[Stop Service (ClientManager) - End]"));
 
             return NVConst.STATE_OK;
@@ -101,9 +103,7 @@ namespace DllClientManager
                             return NVConst.STATE_ERROR_NOT_FOUND_SESSION;
                         }
 
-                        client.OnEvent(EvtObj);
-
-                        return NVConst.STATE_OK;
+                        return client.OnEvent(EvtObj);
                     }
             }
         }
@@ -149,7 +149,7 @@ namespace DllClientManager
                 {
                     return NVConst.STATE_ERROR_NOT_FOUND_SESSION;
                 }
-                client.OnResponse(ResObj);
+                return client.OnResponse(ResObj);
             }
             catch (Exception e)
             {
@@ -157,13 +157,14 @@ namespace DllClientManager
                     e.Message +
                     string.Format("  ->ClientManager::OnResponseEx(CMD:{0})에서 예외발생!", ResObj.m_nCommand));
 
-                client.DisConnect();
+                if (client != null)
+                {
+                    client.DisConnect();
+                }
                 m_SessCenter.DeleteSession(ResObj.m_nStorageUID);
 
                 return NVConst.STATE_ERROR_EXCEPTION;
             }
-
-            return NVConst.STATE_OK;
         }
 
         public override int Request(RequestObj ReqObj)
@@ -217,7 +218,7 @@ namespace DllClientManager
         {
             IManInput input = null;
             input = GetInput(MAN_TYPE.SYSTEM);
-            ReqObj.PushRequestor(MAN_TYPE.SYSTEM, GetNextSeqID());
+            ReqObj.PushRequestor(m_nManType, GetNextSeqID());
 
             return input.Request(ReqObj);
         }
@@ -380,6 +381,9 @@ namespace DllClientManager
         private Thread m_thRecvPacketProc;
 
         private ThreadStart threadStart;
+        private volatile bool m_bDisConnected = false;
+
+        private const uint MAX_OBJ_SIZE = 16 * 1024 * 1024;   // Largest payload of one REM packet
 
         public ClientSession(System.Net.Sockets.Socket Sock, NetServerLib.PROTOCOL_TYPE nPtclType, System.Net.EndPoint RemoteEP)
             : base(Sock, nPtclType, RemoteEP)
@@ -418,7 +422,8 @@ namespace DllClientManager
             if (packet_header.delimeter[0] != 'R'
                 || packet_header.delimeter[1] != 'E'
                 || packet_header.delimeter[2] != 'M'
-                || packet_header.delimeter[3] != '\0')
+                || packet_header.delimeter[3] != '\0'
+                || packet_header.nObjSize > MAX_OBJ_SIZE)
             {
                 DisConnect();
                 return false;
@@ -454,6 +459,7 @@ namespace DllClientManager
         public override void OnDisConnected()
         {
             // When there is a connection release
+            m_bDisConnected = true;
         }
 
         public override void OnReceived(NetServerLib.RecvPacket packet)
@@ -536,11 +542,15 @@ namespace DllClientManager
         {
             try
             {
-                Send(REMOTE_PACKET.Marshal_ObjectToBytes(EvtObj, typeof(EventObj), m_nSessID));
+                if (!Send(REMOTE_PACKET.Marshal_ObjectToBytes(EvtObj, typeof(EventObj), m_nSessID)))
+                {
+                    return NVConst.STATE_ERROR;
+                }
             }
             catch (Exception e)
             {
                 NVRUtil.OutputDebugString(2, this, string.Format("[ARC]CleintMan::ControlSession::OnEvent() Exception [{0}] !!!!", e.Message));
+                return NVConst.STATE_ERROR_EXCEPTION;
             }
 
             return NVConst.STATE_OK;
@@ -572,11 +582,15 @@ namespace DllClientManager
 
                 sendPacket = new NetServerLib.SendPacket(Client, lpBytes);
 
-                BeginSend(sendPacket);
+                if (!BeginSend(sendPacket))
+                {
+                    return NVConst.STATE_ERROR;
+                }
             }
             catch (Exception e)
             {
                 NVRUtil.OutputDebugString(2, this, string.Format("[EXCEPTION] RemoteSession::OnResponse() Exception [{0}] Cmd[{1}] SeqID[{2}] !!!!", e.Message, ResObj.m_nCommand, ResObj.m_nSeqID));
+                return NVConst.STATE_ERROR_EXCEPTION;
             }
 
             return NVConst.STATE_OK;
@@ -611,7 +625,7 @@ namespace DllClientManager
 
         public void ThreadRecvProc()
         {
-            while (true)
+            while (!m_bDisConnected || m_RecvBaseObjQueue.Count > 0)
             {
                 BaseObj baseObj = PopRecvBaseObjQueue();
 

@@ -357,6 +357,13 @@ namespace NetServerLib
                 return;
             }
             m_bConnected = false;
+            try
+            {//Close gracefully, also while a receive is pending.
+                sock.Shutdown(SocketShutdown.Both);
+            }
+            catch (SocketException)
+            {//Not connected
+            }
             sock.Close();
             OnDisConnected();
             m_Server?.RemoveSession(this);

@@ -2,6 +2,7 @@ using System;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using CommonLib;
 using CommonLib.Control;
 using CommonLib.IManager;
@@ -33,14 +34,19 @@ namespace DllClientManager.Tests
         [Fact]
         public void ServiceCallsSetStatus()
         {
+            NetworkStream stream = Connect();
+            stream.Write(Packet(REQ_TYPE.SYSMAN_PING));
+            Receive(stream);
             Assert.Equal(NVConst.STATE_OK, m_Manager.PauseService());
             Assert.Equal(SERVICE_STATUS.PAUSED, m_Manager.m_nStatus);
             Assert.Equal(NVConst.STATE_OK, m_Manager.ContinueService());
             Assert.Equal(SERVICE_STATUS.RUNNING, m_Manager.m_nStatus);
             Assert.Equal(NVConst.STATE_OK, m_Manager.StopService());
             Assert.Equal(SERVICE_STATUS.STOP, m_Manager.m_nStatus);
+            Assert.Equal(0, stream.Read(new byte[16]));
             Assert.Equal(NVConst.STATE_OK, m_Manager.StartService());
             Assert.Equal(SERVICE_STATUS.RUNNING, m_Manager.m_nStatus);
+            Connect();
         }
 
         [Fact]
@@ -81,6 +87,7 @@ namespace DllClientManager.Tests
             RequestObj res = (RequestObj)Receive(stream);
             Assert.Equal(REQ_TYPE.SYSMAN_LOGIN, res.m_nCommand);
             Assert.Equal(new object[] { "user" }, res.m_lstData);
+            Assert.Equal(new[] { MAN_TYPE.SYSTEM_CLIENT }, res.m_lstRequestor);
         }
 
         [Fact]
@@ -101,6 +108,15 @@ namespace DllClientManager.Tests
             bad[0] = (byte)'X';
             stream.Write(bad);
             Assert.Equal(0, stream.Read(new byte[16]));
+        }
+
+        [Fact]
+        public void ReceiveThreadEndsWhenClientIsReleased()
+        {
+            ClientSession session = new ClientSession(new Socket(SocketType.Stream, ProtocolType.Tcp), NetServerLib.PROTOCOL_TYPE.TCP, null);
+            session.DisConnect();
+
+            Assert.True(Task.Run(session.ThreadRecvProc).Wait(5000));
         }
 
         [Fact]
