@@ -16,7 +16,7 @@ namespace DllClientManager
         private static readonly ClientManager m_ClientManager;
 
         private SessionCenter m_SessCenter = null;
-        private ArchiveServer m_ArchiveSever = null;
+        private ArchiveServer m_ArchiveServer = null;
 
         static ClientManager()
         {
@@ -235,7 +235,7 @@ namespace DllClientManager
             if (EvtObj.m_lstData.Count > 0)
             {
                 m_SessCenter.DeleteAcceptorAll();
-                m_ArchiveSever = ((ArchiveServer)EvtObj.m_lstData[0]).Copy();
+                m_ArchiveServer = ((ArchiveServer)EvtObj.m_lstData[0]).Copy();
                 m_SessCenter.AddAcceptor(new ClientAcceptor(typeof(ClientSession), NetServerLib.PROTOCOL_TYPE.TCP, 4509));
             }
             return NVConst.STATE_OK;
