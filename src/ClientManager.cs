@@ -329,7 +329,7 @@ namespace DllClientManager
 
         }
 
-        public void DeleteSessionAllWithoutCentainSessionID(uint nSessID)
+        public void DeleteSessionAllWithoutCertainSessionID(uint nSessID)
         {
             List<NetServerLib.BaseSession> sessionlist = m_ServerMan.GetSessionListWithType(typeof(ClientSession));
 
