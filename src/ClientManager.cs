@@ -121,7 +121,7 @@ namespace DllClientManager
                 default:
                     {
                         // Client -> Control 로 Response 보내기
-                        if ((ret = OnResponseEx(ResObj)) != 0 &&
+                        if ((ret = OnResponseEx(ResObj)) != NVConst.STATE_OK &&
                             ResObj.m_nCommand == REQ_TYPE.SYSMAN_LOGIN)
                         {
                             GetInstance().StopService();
